@@ -852,7 +852,8 @@ namespace MGEN_APP
             // MgenAnswer is replaced on each read, and with nothing pending it becomes an empty
             // array.
             MgenAnswer = new byte[Connection.BytesToRead];
-            Connection.Read(MgenAnswer, 0, Connection.BytesToRead);
+            if (MgenAnswer.Length > 0)
+                Connection.Read(MgenAnswer, 0, MgenAnswer.Length);
         }
 
         /// <summary>
