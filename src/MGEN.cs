@@ -166,11 +166,18 @@ namespace MGEN_APP
             while (busy | jam)
             {
                 Write(new[] { MGCMD_RD_FUNCTIONS }, 100);
-                if (MgenAnswer[0] == MGCMD_RD_FUNCTIONS)
+                // No reply reads as idle. A reply that is not the echo is a jam, polled again
+                // until an echo clears it.
+                if (MgenAnswer.Count() == 0)
+                {
+                    busy = false;
+                }
+                else if (MgenAnswer[0] == MGCMD_RD_FUNCTIONS)
                 {
                     Write(new byte[1], 100);
                     // Bit 4 (mask 16) of the status byte marks the dither as still running.
-                    busy = (MgenAnswer[0] & 16) != 0;
+                    busy = MgenAnswer.Count() > 0 && (MgenAnswer[0] & 16) != 0;
+                    jam = false;
                 }
                 else
                 {
@@ -212,7 +219,8 @@ namespace MGEN_APP
                         Write(new byte[] { 0, 0 }, sleep); // offset 0-254
                         Write(new byte[] { 255 }, sleep);
                         // Copy offsets are fixed per chunk and not taken from the reply length, so
-                        // a short reply leaves zeros in the rest of its slice.
+                        // a short reply leaves zeros in the rest of its slice. Of the last reply
+                        // only the four bytes that fit are kept.
                         MgenAnswer.CopyTo(ss, 0);
                         break;
                     case 1:
@@ -233,7 +241,7 @@ namespace MGEN_APP
                     case 4:
                         Write(new byte[] { 252, 3 }, sleep); // offset 1020-1023
                         Write(new byte[] { 4 }, sleep);
-                        MgenAnswer.CopyTo(ss, 255 + 255 + 255 + 255);
+                        MgenAnswer.Take(4).ToArray().CopyTo(ss, 255 + 255 + 255 + 255);
                         break;
                 }
             }
@@ -303,6 +311,8 @@ namespace MGEN_APP
                 graphics.DrawImage(imgs[6], 0, 144, 384, 24);
                 graphics.DrawImage(imgs[7], 0, 168, 384, 24);
             }
+            foreach (var img in imgs)
+                img.Dispose();
             Console.WriteLine(DateTime.Now - tim);
             Console.WriteLine("Images merged");
             Locked = false;
@@ -355,7 +365,7 @@ namespace MGEN_APP
                     case 4:
                         Write(new byte[] { 252, 3 }, sleep); // offset 1020-1023
                         Write(new byte[] { 4 }, sleep);
-                        MgenAnswer.CopyTo(ss, 255 + 255 + 255 + 255);
+                        MgenAnswer.Take(4).ToArray().CopyTo(ss, 255 + 255 + 255 + 255);
                         break;
                 }
             }
@@ -574,6 +584,14 @@ namespace MGEN_APP
             Locked = true;
 
             Stars = 0;
+            // Bytes 1 to 3 of the settings reply are the search parameters. Without them the
+            // search is not started, and State is -2 as for no reply.
+            if (setting.Length < 4)
+            {
+                State = -2;
+                Locked = false;
+                return;
+            }
             Write(new[] { MGCMD_AG_FUNCTIONS }, 100);
             Write(new[] { MGAG_START_STARSEARCH }, 100);
 
@@ -602,12 +620,11 @@ namespace MGEN_APP
 
                     case 0x00:
                         // Bytes 1 to 3 of the settings reply are sent back as the search
-                        // parameters, so that reply must hold at least four bytes. The reply is
-                        // read only after the 7 s pause, and its first byte is taken as the star
-                        // count.
+                        // parameters. The reply is read only after the 7 s pause, and its first
+                        // byte is taken as the star count, 0 with no reply.
                         Write(new byte[] { setting[1] }, 0);
                         Write(new byte[] { setting[2], setting[3] }, 7000);
-                        Stars = MgenAnswer[0];
+                        Stars = MgenAnswer.Count() > 0 ? MgenAnswer[0] : 0;
                         State = 99;
                         break;
 
@@ -686,9 +703,15 @@ namespace MGEN_APP
             }
             Locked = true;
 
-            // State stays -3 on acceptance. Star must hold at least five bytes, as bytes 1 to 4
-            // are sent as the window.
+            // State stays -3 on acceptance. Bytes 1 to 4 of Star are sent as the window, so a
+            // shorter Star is not sent, and State is -2 as for no reply.
             State = -3;
+            if (Star.Length < 5)
+            {
+                State = -2;
+                Locked = false;
+                return;
+            }
 
             Write(new[] { MGCMD_AG_FUNCTIONS }, 100);
             Write(new[] { MGAG_SET_GUIWIN }, 100);
@@ -831,8 +854,8 @@ namespace MGEN_APP
         /// <summary>
         /// Every exchange goes through here: send, wait Sleep ms, then take whatever bytes have
         /// arrived as the reply. Bytes that arrive after the wait are picked up by the next Read
-        /// and counted as that reply. Exceptions are swallowed, and a failed send leaves MgenAnswer
-        /// holding the previous reply.
+        /// and counted as that reply. Exceptions are swallowed, and a failed exchange reads as no
+        /// reply.
         /// </summary>
         public void Write(byte[] Message, int Sleep = 100)
         {
@@ -844,6 +867,7 @@ namespace MGEN_APP
             }
             catch
             {
+                MgenAnswer = new byte[0];
             }
         }
 

@@ -119,14 +119,17 @@ namespace MGEN_APP
             string output = "";
             foreach (char c in input)
             {
-                if (char.IsDigit(c))
+                if (c >= '0' && c <= '9')
                 {
                     output += c;
                 }
             }
             if (output.Length > 0)
             {
-                int value = Convert.ToInt32(output);
+                // More digits than an int holds give the largest count.
+                int value;
+                if (!int.TryParse(output, out value))
+                    value = int.MaxValue;
                 if (value == 0)
                 {
                     value = 1;

@@ -35,6 +35,11 @@ namespace MGEN_APP.Stubs
         public readonly List<byte> Buttons = new List<byte>();
         /// <summary>How many times the dither status was read.</summary>
         public int DitherStatusReads;
+        /// <summary>Its reply to the star search parameters query.</summary>
+        public byte[] SearchSettings = { 0x00, 0x05, 0x10, 0x20 };
+        /// <summary>How many replies it has sent. The one numbered StrayAt comes after a stray byte.</summary>
+        public int Replies;
+        public int StrayAt;
         /// <summary>The stars in its field: each a brightness, then its four window bytes.</summary>
         public byte[][] StarField =
         {
@@ -138,7 +143,7 @@ namespace MGEN_APP.Stubs
             switch (Next())
             {
                 case 0x92: // star search parameters
-                    Send(0x00, 0x05, 0x10, 0x20);
+                    Send(SearchSettings);
                     break;
                 case 0x30: // star search
                     if (_Guiding)
@@ -214,6 +219,8 @@ namespace MGEN_APP.Stubs
 
         private void Send(params byte[] reply)
         {
+            if (++Replies == StrayAt)
+                write(_Master, new byte[1], (IntPtr)1);
             write(_Master, reply, (IntPtr)reply.Length);
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Threading.Tasks;
 using MGEN_APP.Stubs;
 using Xunit;
 
@@ -69,12 +70,24 @@ namespace MGEN_APP.Tests
         }
 
         [Fact]
-        public void Dither_ReturnsOnceTheUnitReportsItIdle()
+        public async Task Dither_ReturnsOnceTheUnitReportsItIdle()
         {
             var unit = ConnectedUnit();
             _Mgen.Dither();
             // Two reads while the dither runs, then the one that finds it idle.
             Assert.Equal(3, unit.DitherStatusReads);
+
+            // A stray byte ahead of a poll's echo: polling goes on until the unit reports idle.
+            unit.StrayAt = unit.Replies + 2;
+            var dither = Task.Run(() => _Mgen.Dither());
+            Assert.Same(dither, await Task.WhenAny(dither, Task.Delay(20000)));
+            Assert.Equal(6, unit.DitherStatusReads);
+
+            // A unit that answers no poll ends the dither and leaves the driver free.
+            _Mgen.ShutDown();
+            _Mgen.Dither();
+            _Mgen.GetLedStates(out var leds);
+            Assert.Equal(255, leds);
         }
 
         [Fact]
@@ -100,6 +113,12 @@ namespace MGEN_APP.Tests
                 Assert.Equal(lit, image.GetPixel(3, 26).ToArgb());
                 Assert.Equal(dark, image.GetPixel(3, 29).ToArgb());
             }
+
+            // A late byte ahead of the last chunk: the 1024 bytes are filled, and no more.
+            unit.StrayAt = unit.Replies + 5;
+            _Mgen.ReadDisplay().Dispose();
+            unit.StrayAt = unit.Replies + 5;
+            Assert.Equal(1024, _Mgen.ReadDisplayRaw(out error).Length);
         }
 
         [Fact]
@@ -118,6 +137,11 @@ namespace MGEN_APP.Tests
             var unit = ConnectedUnit();
             _Mgen.GetLedStates(out var leds);
             Assert.Equal(unit.Leds, leds);
+
+            // An exchange that fails is no reply, not the one before it.
+            _Mgen.Disconnect();
+            _Mgen.GetLedStates(out leds);
+            Assert.Equal(255, leds);
         }
 
         [Fact]
@@ -168,10 +192,16 @@ namespace MGEN_APP.Tests
         [Fact]
         public void Guiding_IsRefusedOutOfOrder()
         {
-            ConnectedUnit();
+            var unit = ConnectedUnit();
             _Mgen.GetStarData(out var state, out var star);
             Assert.Equal(2, state);
             Assert.Equal(new byte[] { 0xFF }, star);
+            // Without search parameters or a star's window bytes, nothing is started.
+            unit.SearchSettings = new byte[0];
+            _Mgen.StarSearch(out state, out var stars);
+            Assert.Equal(-2, state);
+            _Mgen.SetNewGudingWindow(star, out state);
+            Assert.Equal(-2, state);
             _Mgen.Calibrate(out state);
             Assert.Equal(2, state);
             _Mgen.StartAutoguiding(out var started);
