@@ -63,12 +63,12 @@ namespace MGEN_APP
             // payload, which is compared with the 3-byte boot and app answers.
             if (5 == MgenAnswer.Count() && MgenAnswer[0] == 0x55)
             {
-                var j = Convert.ToInt32(MgenAnswer[1]);
-                var meg = new byte[j];
-                for (var i = 0; i < j; i++)
-                    meg[i] = MgenAnswer[i + 2];
+                var length = MgenAnswer[1];
+                var payload = new byte[length];
+                for (var i = 0; i < length; i++)
+                    payload[i] = MgenAnswer[i + 2];
 
-                if (ByteCompare(meg, MGCP_BOOT_MODE) || ByteCompare(meg, MGCP_APP_MODE))
+                if (ByteCompare(payload, MGCP_BOOT_MODE) || ByteCompare(payload, MGCP_APP_MODE))
                 {
                     Write(new[] { MGCP_ENTER_NORMAL_MODE }, 100); // Set normal mode
                     Thread.Sleep(100);
@@ -99,12 +99,12 @@ namespace MGEN_APP
                     Write(MGCP_QUERY_DEVICE, 100);
                     if (5 == MgenAnswer.Count() && MgenAnswer[0] == 0x55)
                     {
-                        var j = Convert.ToInt32(MgenAnswer[1]);
-                        var meg = new byte[j];
-                        for (var i = 0; i < j; i++)
-                            meg[i] = MgenAnswer[i + 2];
+                        var length = MgenAnswer[1];
+                        var payload = new byte[length];
+                        for (var i = 0; i < length; i++)
+                            payload[i] = MgenAnswer[i + 2];
 
-                        if (ByteCompare(meg, MGCP_BOOT_MODE) || ByteCompare(meg, MGCP_APP_MODE))
+                        if (ByteCompare(payload, MGCP_BOOT_MODE) || ByteCompare(payload, MGCP_APP_MODE))
                         {
                             Write(new[] { MGCP_ENTER_NORMAL_MODE }, 100); // Set normal mode
                             Thread.Sleep(100);
@@ -194,12 +194,12 @@ namespace MGEN_APP
         {
             // Unlike the other calls, this sets Locked without waiting for it.
             Locked = true;
-            var tim = DateTime.Now;
+            var start = DateTime.Now;
             Console.WriteLine("GO");
 
-            var ss = new byte[1024];
-            var x = 384;
-            var y = 192;
+            var displayMemory = new byte[1024];
+            var width = 384;
+            var height = 192;
             var imgs = new Bitmap[8];
             // With a 50 ms wait after each of the two data writes, the readout takes at least 5 x
             // 2 x 50 = 500 ms. ReadDisplayRaw uses 28 ms, about 280 ms.
@@ -221,32 +221,32 @@ namespace MGEN_APP
                         // Copy offsets are fixed per chunk and not taken from the reply length, so
                         // a short reply leaves zeros in the rest of its slice. Of the last reply
                         // only the four bytes that fit are kept.
-                        MgenAnswer.CopyTo(ss, 0);
+                        MgenAnswer.CopyTo(displayMemory, 0);
                         break;
                     case 1:
                         Write(new byte[] { 255, 0 }, sleep); // offset 255-509
                         Write(new byte[] { 255 }, sleep);
-                        MgenAnswer.CopyTo(ss, 255);
+                        MgenAnswer.CopyTo(displayMemory, 255);
                         break;
                     case 2:
                         Write(new byte[] { 254, 1 }, sleep); // offset 510-764
                         Write(new byte[] { 255 }, sleep);
-                        MgenAnswer.CopyTo(ss, 255 + 255);
+                        MgenAnswer.CopyTo(displayMemory, 255 + 255);
                         break;
                     case 3:
                         Write(new byte[] { 253, 2 }, sleep); // offset 765-1019
                         Write(new byte[] { 255 }, sleep);
-                        MgenAnswer.CopyTo(ss, 255 + 255 + 255);
+                        MgenAnswer.CopyTo(displayMemory, 255 + 255 + 255);
                         break;
                     case 4:
                         Write(new byte[] { 252, 3 }, sleep); // offset 1020-1023
                         Write(new byte[] { 4 }, sleep);
-                        MgenAnswer.Take(4).ToArray().CopyTo(ss, 255 + 255 + 255 + 255);
+                        MgenAnswer.Take(4).ToArray().CopyTo(displayMemory, 255 + 255 + 255 + 255);
                         break;
                 }
             }
 
-            Console.WriteLine(DateTime.Now - tim);
+            Console.WriteLine(DateTime.Now - start);
             Console.WriteLine("Readout completed");
             // Process the data
             var deviceX = 3;
@@ -256,16 +256,16 @@ namespace MGEN_APP
             // 384x192.
             for (var i = 0; i < 8; i++)
             {
-                imgs[i] = new Bitmap(384, 24);
+                imgs[i] = new Bitmap(width, 24);
                 for (var j = 0; j < 128; j++)
                 {
                     // ~ promotes the byte to int, so the binary string is 32 characters long.
                     // Substring(24, 8) keeps the low byte of the inverted value, most significant
                     // bit first, so k = 0 is bit 7. A bit that is clear in the device data comes
                     // out as "1" and draws the dark colour.
-                    var bit = Convert.ToString(~ss[i * 128 + j], 2).Substring(24, 8);
+                    var bits = Convert.ToString(~displayMemory[i * 128 + j], 2).Substring(24, 8);
                     for (var k = 0; k < 8; k++)
-                        if (bit[k].ToString() == "1")
+                        if (bits[k] == '1')
                         {
                             imgs[i].SetPixel(j * deviceX, k * deviceY, Color.FromArgb(255, 19, 7, 1));
                             imgs[i].SetPixel(j * deviceX + 1, k * deviceY, Color.FromArgb(255, 19, 7, 1));
@@ -294,26 +294,26 @@ namespace MGEN_APP
                 // bottom row of each page strip.
                 imgs[i].RotateFlip(RotateFlipType.Rotate180FlipX);
             }
-            Console.WriteLine(DateTime.Now - tim);
+            Console.WriteLine(DateTime.Now - start);
             Console.WriteLine("Pixels moved");
 
             // Merge the images
-            var full = new Bitmap(x, y);
+            var full = new Bitmap(width, height);
             using (var graphics = Graphics.FromImage(full))
             {
                 // go through each image and draw it on the final image
-                graphics.DrawImage(imgs[0], 0, 0, 384, 24);
-                graphics.DrawImage(imgs[1], 0, 24, 384, 24);
-                graphics.DrawImage(imgs[2], 0, 48, 384, 24);
-                graphics.DrawImage(imgs[3], 0, 72, 384, 24);
-                graphics.DrawImage(imgs[4], 0, 96, 384, 24);
-                graphics.DrawImage(imgs[5], 0, 120, 384, 24);
-                graphics.DrawImage(imgs[6], 0, 144, 384, 24);
-                graphics.DrawImage(imgs[7], 0, 168, 384, 24);
+                graphics.DrawImage(imgs[0], 0, 0, width, 24);
+                graphics.DrawImage(imgs[1], 0, 24, width, 24);
+                graphics.DrawImage(imgs[2], 0, 48, width, 24);
+                graphics.DrawImage(imgs[3], 0, 72, width, 24);
+                graphics.DrawImage(imgs[4], 0, 96, width, 24);
+                graphics.DrawImage(imgs[5], 0, 120, width, 24);
+                graphics.DrawImage(imgs[6], 0, 144, width, 24);
+                graphics.DrawImage(imgs[7], 0, 168, width, 24);
             }
             foreach (var img in imgs)
                 img.Dispose();
-            Console.WriteLine(DateTime.Now - tim);
+            Console.WriteLine(DateTime.Now - start);
             Console.WriteLine("Images merged");
             Locked = false;
             return full;
@@ -332,7 +332,7 @@ namespace MGEN_APP
 
             Locked = true;
 
-            var ss = new byte[1024];
+            var displayMemory = new byte[1024];
             var sleep = 28;
 
             for (var i = 0; i < 5; i++)
@@ -345,27 +345,27 @@ namespace MGEN_APP
                     case 0:
                         Write(new byte[] { 0, 0 }, sleep); // offset 0-254
                         Write(new byte[] { 255 }, sleep);
-                        MgenAnswer.CopyTo(ss, 0);
+                        MgenAnswer.CopyTo(displayMemory, 0);
                         break;
                     case 1:
                         Write(new byte[] { 255, 0 }, sleep); // offset 255-509
                         Write(new byte[] { 255 }, sleep);
-                        MgenAnswer.CopyTo(ss, 255);
+                        MgenAnswer.CopyTo(displayMemory, 255);
                         break;
                     case 2:
                         Write(new byte[] { 254, 1 }, sleep); // offset 510-764
                         Write(new byte[] { 255 }, sleep);
-                        MgenAnswer.CopyTo(ss, 255 + 255);
+                        MgenAnswer.CopyTo(displayMemory, 255 + 255);
                         break;
                     case 3:
                         Write(new byte[] { 253, 2 }, sleep); // offset 765-1019
                         Write(new byte[] { 255 }, sleep);
-                        MgenAnswer.CopyTo(ss, 255 + 255 + 255);
+                        MgenAnswer.CopyTo(displayMemory, 255 + 255 + 255);
                         break;
                     case 4:
                         Write(new byte[] { 252, 3 }, sleep); // offset 1020-1023
                         Write(new byte[] { 4 }, sleep);
-                        MgenAnswer.Take(4).ToArray().CopyTo(ss, 255 + 255 + 255 + 255);
+                        MgenAnswer.Take(4).ToArray().CopyTo(displayMemory, 255 + 255 + 255 + 255);
                         break;
                 }
             }
@@ -373,7 +373,7 @@ namespace MGEN_APP
             Locked = false;
             Error = false;
 
-            return ss;
+            return displayMemory;
         }
 
         public void SendButton(string Button)
