@@ -694,7 +694,7 @@ namespace MGEN_APP
             Locked = false;
         }
 
-        public void SetNewGudingWindow(byte[] Star, out int State)
+        public void SetNewGuidingWindow(byte[] Star, out int State)
         {
             while (Locked)
             {

@@ -165,7 +165,7 @@ namespace MGEN_APP.Tests
             _Mgen.GetStarData(out state, out var star);
             Assert.Equal(-3, state);
             Assert.Equal(unit.StarField[1], star); // the brightest
-            _Mgen.SetNewGudingWindow(star, out state);
+            _Mgen.SetNewGuidingWindow(star, out state);
             Assert.Equal(-3, state);
             _Mgen.IsStarPresent(out var present);
             Assert.True(present);
@@ -200,7 +200,7 @@ namespace MGEN_APP.Tests
             unit.SearchSettings = new byte[0];
             _Mgen.StarSearch(out state, out var stars);
             Assert.Equal(-2, state);
-            _Mgen.SetNewGudingWindow(star, out state);
+            _Mgen.SetNewGuidingWindow(star, out state);
             Assert.Equal(-2, state);
             _Mgen.Calibrate(out state);
             Assert.Equal(2, state);
