@@ -35,11 +35,11 @@ namespace MGEN_APP
 
             // Item names match the stored language code, such as "en_US". If no name matches,
             // nothing is selected and the labels keep their XAML text.
-            foreach (ComboBoxItem s in AppLanguage.Items)
+            foreach (ComboBoxItem item in AppLanguage.Items)
             {
-                if (s.Name == _UserSettings.Language)
+                if (item.Name == _UserSettings.Language)
                 {
-                    s.IsSelected = true;
+                    item.IsSelected = true;
                 }
             }
 
